@@ -24,7 +24,8 @@ internal sealed class NativeIncident {
     if (parts.Length != 3 || !System.Version.TryParse(parts[0], out version) || version.Build < 0 ||
         version.ToString(3) != parts[0] || !long.TryParse(parts[1], NumberStyles.None,
         CultureInfo.InvariantCulture, out occurred) || !Guid.TryParseExact(parts[2], "N", out id) ||
-        id.ToString("N") != parts[2]) return null;
+        id.ToString("N") != parts[2] || occurred.ToString(CultureInfo.InvariantCulture) != parts[1])
+      return null;
     return new NativeIncident { Id = parts[2], Version = parts[0], Time = occurred };
   }
 }
