@@ -32,7 +32,7 @@ public sealed class CrashReportTests : IDisposable {
   string[] Crash(int queued) {
     Guid run = Guid.NewGuid();
     string runFolder = Path.Combine(Path.GetTempPath(), "AffordProjekte-Diagnose-" + run.ToString("N"));
-    CrashReports reports = new CrashReports(runFolder, true, null); reports.SetEnabled(true);
+    new CrashReports(runFolder, true, null).SetEnabled(true);
     try {
       for (int i = 0; i < queued; i++) File.WriteAllText(Path.Combine(runFolder, i + ".evt"), "");
       Assert.NotEqual(0, Run("--diagnose-pruefprozess " + run.ToString("N")));
@@ -60,8 +60,7 @@ public sealed class CrashReportTests : IDisposable {
     long time = Now(); string file = Queue(time);
     Assert.True(Consenting(false, null).Flush());
     Assert.False(File.Exists(file));
-    string id = Path.GetFileNameWithoutExtension(file).Split('_')[2];
-    Assert.Contains("1.0.0 " + id + " incident " + time, File.ReadAllLines("/tmp/diagnose-example/events"));
+    Assert.Contains("1.0.0 " + NativeIncident.FromFile(file).Id + " incident " + time, File.ReadAllLines("/tmp/diagnose-example/events"));
   }
 
   [Fact]
@@ -117,13 +116,12 @@ public sealed class CrashReportTests : IDisposable {
 
   [Fact]
   public void StaleAndMalformedFilesAreDeletedUnsent() {
-    string[] stale = { Queue(Now() - 30L * 24 * 60 * 60 - 10), Queue(Now() + 400),
-      Path.Combine(folder, "kaputt.evt") };
-    File.WriteAllText(stale[2], "");
+    Queue(Now() - 30L * 24 * 60 * 60 - 10); Queue(Now() + 400);
+    File.WriteAllText(Path.Combine(folder, "kaputt.evt"), "");
     string kept = Queue(Now() - 30L * 24 * 60 * 60 + 100);
     List<string> sent = new List<string>();
     Assert.True(Consenting(false, (report, test) => { sent.Add(report.Id); return 204; }).Flush());
-    Assert.Equal(new[] { Path.GetFileNameWithoutExtension(kept).Split('_')[2] }, sent);
+    Assert.Equal(new[] { NativeIncident.FromFile(kept).Id }, sent);
     Assert.Equal(new[] { "enabled" }, Directory.GetFiles(folder).Select(Path.GetFileName));
   }
 
