@@ -59,7 +59,7 @@ internal sealed class CrashReports {
   /// <summary>
   /// Unix time in seconds. 621355968000000000 is the tick count at 1970-01-01 UTC.
   /// </summary>
-  static long Now() { return (DateTime.UtcNow.Ticks - 621355968000000000L) / 10000000L; }
+  static long Now() { return (DateTime.UtcNow.Ticks - 621355968000000000L) / TimeSpan.TicksPerSecond; }
   /// <summary>
   /// Consent is the existence of this file, so it is read fresh on every check.
   /// </summary>
