@@ -21,9 +21,9 @@ public sealed class ProjectsWindow : Form {
   /// <summary>
   /// Builds an input box. Multi-line boxes get a vertical scrollbar and a taller starting height.
   /// </summary>
-  static TextBox Field(int length, bool multiple) {
-    return new TextBox { MaxLength = length, Multiline = multiple, Height = multiple ? 56 : 28,
-      Dock = DockStyle.Top, ScrollBars = multiple ? ScrollBars.Vertical : ScrollBars.None };
+  static TextBox Field(int length, bool multiline) {
+    return new TextBox { MaxLength = length, Multiline = multiline, Height = multiline ? 56 : 28,
+      Dock = DockStyle.Top, ScrollBars = multiline ? ScrollBars.Vertical : ScrollBars.None };
   }
   /// <summary>
   /// Adds a caption label before the input. The same caption becomes the input's accessible name,
